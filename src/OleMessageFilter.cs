@@ -2,29 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 
-[Guid("00000016-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), ComVisible(true)]
-internal interface IOleMessageFilter
-{
-    [PreserveSig]
-    int HandleInComingCall(
-        int dwCallType,
-        IntPtr hTaskCaller,
-        int dwTickCount,
-        IntPtr lpInterfaceInfo);
-
-    [PreserveSig]
-    int RetryRejectedCall(
-        IntPtr hTaskCallee,
-        int dwTickCount,
-        int dwRejectType);
-
-    [PreserveSig]
-    int MessagePending(
-        IntPtr hTaskCallee,
-        int dwTickCount,
-        int dwPendingType);
-}
-
 internal sealed class OleMessageFilter : IOleMessageFilter
 {
     [DllImport("Ole32.dll")]

@@ -65,7 +65,7 @@ namespace OutlookPrint
                         }
                         // Released only when not returned; once a mail is found, its inspector is
                         // left to the caller's lifetime.
-                        Marshal.ReleaseComObject(activeInspector);
+                        OutlookMailWordPdfWorkflow.ReleaseCom(activeInspector);
                     }
 
                     expl = app.ActiveExplorer();
@@ -89,11 +89,11 @@ namespace OutlookPrint
                 // returned mail item itself is never released here and belongs to the caller.
                 if (selection != null)
                 {
-                    Marshal.ReleaseComObject(selection);
+                    OutlookMailWordPdfWorkflow.ReleaseCom(selection);
                 }
                 if (expl != null)
                 {
-                    Marshal.ReleaseComObject(expl);
+                    OutlookMailWordPdfWorkflow.ReleaseCom(expl);
                 }
             }
 

@@ -209,7 +209,7 @@ namespace OutlookPrint
             finally
             {
                 if (_word != null)
-                    Marshal.ReleaseComObject(_word);
+                    ReleaseCom(_word);
                 _word = null;
             }
         }
@@ -491,7 +491,7 @@ namespace OutlookPrint
 
                 if (doc != null)
                 {
-                    Marshal.ReleaseComObject(doc);
+                    ReleaseCom(doc);
                     doc = null;
                 }
 
@@ -511,7 +511,7 @@ namespace OutlookPrint
 
                     if (word != null)
                     {
-                        Marshal.ReleaseComObject(word);
+                        ReleaseCom(word);
                         word = null;
                     }
                 }

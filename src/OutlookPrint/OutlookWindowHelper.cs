@@ -68,7 +68,7 @@ namespace OutlookPrint
             {
                 if (comWindow != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(comWindow);
+                    OutlookMailWordPdfWorkflow.ReleaseCom(comWindow);
                 }
             }
 
