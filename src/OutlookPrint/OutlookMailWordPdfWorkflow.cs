@@ -762,7 +762,7 @@ namespace OutlookPrint
                         if (frm.Redraw)
                         {
                             // Reload mail and re-generate PDF (do NOT reload the add-in!)
-                            await PrintActiveMailWithWordPdfAsync(app, fromPage, toPage, preview, owner, control);
+                            await PrintActiveMailWithWordPdfAsync(app, fromPage, toPage, preview, owner, control).ConfigureAwait(false);
                             return;
                         }
                     }
