@@ -83,9 +83,9 @@ namespace OutlookPrint.Tests
             {
                 while (running)
                 {
-                    foreach (var box in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+                    foreach (var box in Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name.Contains("MessageBox") && f.IsHandleCreated && f.Visible).ToList())
                     {
-                        try { box.Invoke(new Action(box.Close)); closed++; } catch (ObjectDisposedException) { }
+                        try { box.Invoke(new Action(box.Close)); closed++; } catch (Exception) { /* closed meanwhile */ }
                     }
                     Thread.Sleep(200);
                 }
