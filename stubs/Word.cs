@@ -179,7 +179,7 @@ namespace Microsoft.Office.Interop.Word
 
         internal Range(HeaderFooter story, int start, int end) { _story = story; Start = start; End = end; }
 
-        public int Start { get; private set; }
+        internal int Start { get; private set; }
         public int End { get; private set; }
         internal object Item => _item;
 
@@ -309,8 +309,8 @@ namespace Microsoft.Office.Interop.Word
     /// <summary>Sizes in points; A4 with Word's default 2.54 cm margins.</summary>
     public class PageSetup
     {
-        public float PageWidth { get; set; } = 595.3f;
-        public float PageHeight { get; set; } = 841.9f;
+        internal float PageWidth { get; set; } = 595.3f;
+        internal float PageHeight { get; set; } = 841.9f;
         public float TopMargin { get; set; } = 72f;
         public float BottomMargin { get; set; } = 72f;
         public float LeftMargin { get; set; } = 72f;

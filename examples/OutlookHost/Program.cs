@@ -85,7 +85,9 @@ namespace OutlookHost
         public InspectorWindow(Outlook.Application app, Outlook.MailItem mail)
         {
             var inspector = new Outlook.Inspector(mail);
-            Activated += (s, e) => app.Inspector = inspector;
+            EventHandler activate = (s, e) => app.Inspector = inspector;
+            Shown += activate;
+            Activated += activate;
             FormClosed += (s, e) =>
             {
                 if (app.Inspector == inspector)
