@@ -53,12 +53,12 @@ namespace Microsoft.Office.Interop.Word
             var ps = section.PageSetup;
             var pages = new List<StringBuilder>();
             var blockPage = new Dictionary<object, int>();
-            float y = 0;
+            float y = 0, width = ps.PageWidth - ps.LeftMargin - ps.RightMargin;
             foreach (var block in doc.Blocks)
             {
                 var lines = block is Table table
-                    ? table.RowList.SelectMany(r => Wrap(string.Join("    ", r.Cells.Select(c => c.Text)), ps.PageWidth - ps.LeftMargin - ps.RightMargin))
-                    : Wrap(((Paragraph)block).Text, ps.PageWidth - ps.LeftMargin - ps.RightMargin);
+                    ? table.RowList.SelectMany(r => Wrap(string.Join("    ", r.Cells.Select(c => c.Text)), width))
+                    : Wrap(((Paragraph)block).Text, width);
                 foreach (var line in lines)
                 {
                     if (pages.Count == 0 || y - Leading < ps.BottomMargin)

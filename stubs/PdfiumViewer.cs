@@ -89,8 +89,10 @@ namespace PdfiumViewer
         {
             var document = new PrintDocument();
             int next = 0, last = 0;
+            IList<SizeF> sizes = null;
             document.BeginPrint += (s, e) =>
             {
+                sizes = PageSizes;
                 var settings = document.PrinterSettings;
                 bool some = settings.PrintRange == PrintRange.SomePages;
                 next = some ? settings.FromPage - 1 : 0;
@@ -98,7 +100,7 @@ namespace PdfiumViewer
             };
             document.PrintPage += (s, e) =>
             {
-                var size = PageSizes[next];
+                var size = sizes[next];
                 var bounds = e.PageBounds;
                 float scale = Math.Min(bounds.Width / size.Width, bounds.Height / size.Height);
                 // Page bounds are in hundredths of an inch; render at 150 dpi.

@@ -189,9 +189,7 @@ namespace Microsoft.Office.Interop.Word
             {
                 if (_story != null)
                     return _story.Text.Substring(Start, End - Start);
-                if (_item != null)
-                    return Marks.TextOf(_item);
-                return string.Concat(_doc.Blocks.Select(Marks.TextOf)).Substring(Start, End - Start);
+                return Marks.TextOf(_item);
             }
             set
             {
@@ -205,11 +203,13 @@ namespace Microsoft.Office.Interop.Word
             get
             {
                 var inside = new List<Paragraph>();
-                for (int i = 0; i < _doc.Blocks.Count; i++)
+                int start = 0;
+                foreach (var block in _doc.Blocks)
                 {
-                    int start = _doc.Length(i), end = start + Marks.TextOf(_doc.Blocks[i]).Length;
-                    if (_doc.Blocks[i] is Paragraph p && start < End && end > Start)
+                    int end = start + Marks.TextOf(block).Length;
+                    if (block is Paragraph p && start < End && end > Start)
                         inside.Add(p);
+                    start = end;
                 }
                 return new WordCollection<Paragraph>(inside);
             }
@@ -218,15 +218,7 @@ namespace Microsoft.Office.Interop.Word
         public ParagraphFormat ParagraphFormat => _story?.ParagraphFormat ?? new ParagraphFormat();
         public Fields Fields => new Fields(_story);
 
-        public void Delete()
-        {
-            if (_item is Paragraph || _item is Table)
-                _doc.Blocks.Remove(_item);
-            else if (_item is Cell cell)
-                cell.Text = "";
-            else if (_story != null)
-                Text = "";
-        }
+        public void Delete() => _doc.Blocks.Remove(_item);
 
         public void InsertAfter(string Text)
         {
@@ -281,20 +273,12 @@ namespace Microsoft.Office.Interop.Word
 
     public class Section
     {
-        private readonly Dictionary<WdHeaderFooterIndex, HeaderFooter> _headers = new Dictionary<WdHeaderFooterIndex, HeaderFooter>();
-        private readonly Dictionary<WdHeaderFooterIndex, HeaderFooter> _footers = new Dictionary<WdHeaderFooterIndex, HeaderFooter>();
-
         public PageSetup PageSetup { get; } = new PageSetup();
-        public IDictionary<WdHeaderFooterIndex, HeaderFooter> Headers => Fill(_headers);
-        public IDictionary<WdHeaderFooterIndex, HeaderFooter> Footers => Fill(_footers);
+        public IDictionary<WdHeaderFooterIndex, HeaderFooter> Headers { get; } = Stories();
+        public IDictionary<WdHeaderFooterIndex, HeaderFooter> Footers { get; } = Stories();
 
-        private static IDictionary<WdHeaderFooterIndex, HeaderFooter> Fill(Dictionary<WdHeaderFooterIndex, HeaderFooter> stories)
-        {
-            foreach (WdHeaderFooterIndex index in Enum.GetValues(typeof(WdHeaderFooterIndex)))
-                if (!stories.ContainsKey(index))
-                    stories[index] = new HeaderFooter();
-            return stories;
-        }
+        private static IDictionary<WdHeaderFooterIndex, HeaderFooter> Stories() =>
+            Enum.GetValues(typeof(WdHeaderFooterIndex)).Cast<WdHeaderFooterIndex>().ToDictionary(index => index, index => new HeaderFooter());
     }
 
     public class HeaderFooter
