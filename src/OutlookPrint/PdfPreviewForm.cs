@@ -77,9 +77,10 @@ namespace OutlookPrint
             pagesPanel.AutoScroll = true;
             pagesPanel.BackColor = Color.Gray;
             int top = 8;
+            var sizes = document.PageSizes;
             for (int i = 0; i < pageCount; i++)
             {
-                var size = document.PageSizes[i];
+                var size = sizes[i];
                 // 96 dpi on screen, the PDF's sizes are points
                 int width = (int)(size.Width * 96 / 72), height = (int)(size.Height * 96 / 72);
                 var page = new PictureBox { Image = document.Render(i, width, height, 96, 96, false), Size = new Size(width, height), Location = new Point(8, top) };
