@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using AddinExpress.MSO;
 using OutlookHost;
@@ -57,7 +58,10 @@ namespace OutlookPrint.Tests
             app.ActiveExplorer().Selection.Items.Add(app.Mails[0]);
             int timedOut = Host.Count("PDF generation timed out after 0 seconds.");
 
-            jobs = Host.PrintJobs(() => boxes = Host.DismissMessageBoxes(() => Host.ClickAndWait("All Pages", ADXRibbons.Outlook, app.ActiveExplorer())));
+            // Word stays busy during the click, as a slow Word would, so the timeout comes first.
+            var wordLock = typeof(OutlookMailWordPdfWorkflow).GetField("_wordLock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            lock (wordLock)
+                jobs = Host.PrintJobs(() => boxes = Host.DismissMessageBoxes(() => Host.ClickAndWait("All Pages", ADXRibbons.Outlook, app.ActiveExplorer())));
 
             Assert.Equal(1, boxes);
             Assert.Equal(timedOut + 1, Host.Count("PDF generation timed out after 0 seconds."));
