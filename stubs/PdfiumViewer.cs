@@ -46,7 +46,7 @@ namespace PdfiumViewer
             {
                 var sizes = new List<SizeF>();
                 lock (Lock)
-                    for (int i = 0; i < Native.FPDF_GetPageCount(_doc); i++)
+                    for (int i = 0, count = Native.FPDF_GetPageCount(_doc); i < count; i++)
                     {
                         Native.FPDF_GetPageSizeByIndex(_doc, i, out double width, out double height);
                         sizes.Add(new SizeF((float)width, (float)height));
@@ -96,7 +96,7 @@ namespace PdfiumViewer
                 var settings = document.PrinterSettings;
                 bool some = settings.PrintRange == PrintRange.SomePages;
                 next = some ? settings.FromPage - 1 : 0;
-                last = some ? Math.Min(settings.ToPage, PageCount) - 1 : PageCount - 1;
+                last = some ? Math.Min(settings.ToPage, sizes.Count) - 1 : sizes.Count - 1;
             };
             document.PrintPage += (s, e) =>
             {

@@ -32,7 +32,8 @@ namespace OutlookPrint
         public PdfPreviewForm(string pdfPath, string title)
         {
             document = PdfDocument.Load(pdfPath);
-            int pageCount = document.PageCount;
+            var sizes = document.PageSizes;
+            int pageCount = sizes.Count;
 
             var bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 36, Padding = new Padding(4) };
             printerList.Name = "printerList";
@@ -77,7 +78,6 @@ namespace OutlookPrint
             pagesPanel.AutoScroll = true;
             pagesPanel.BackColor = Color.Gray;
             int top = 8;
-            var sizes = document.PageSizes;
             for (int i = 0; i < pageCount; i++)
             {
                 var size = sizes[i];
