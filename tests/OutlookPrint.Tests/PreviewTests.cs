@@ -26,14 +26,40 @@ namespace OutlookPrint.Tests
             Assert.True(click.Join(TimeSpan.FromSeconds(60)));
         }
 
+        /// <summary>
+        /// Starts the host as a user does, its Main on a thread of its own, and selects the mail in
+        /// its explorer window. The window stays open: closing it quits, which StartTests check.
+        /// </summary>
+        private static Form StartHost(string mail)
+        {
+            var main = new Thread(() => Program.Main(new[] { Host.Mail(mail) })) { IsBackground = true };
+            main.SetApartmentState(ApartmentState.STA);
+            main.Start();
+            var explorer = Host.WaitForForm<Form>(form => form.Text == "Inbox - Outlook");
+            explorer.Invoke(new Action(() => explorer.Controls.OfType<ListBox>().Single().SelectedIndex = 0));
+            return explorer;
+        }
+
+        /// <summary>
+        /// Clicks the explorer window's Preview Print on that window's thread, as a user's click
+        /// does, lets choose act on the preview, and checks that the window then takes the next call.
+        /// </summary>
+        private static void Preview(Form explorer, Action<PdfPreviewForm> choose)
+        {
+            var button = explorer.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Preview Print");
+            explorer.BeginInvoke(new Action(button.PerformClick));
+            choose(Host.WaitForForm<PdfPreviewForm>());
+            Assert.True(explorer.BeginInvoke(new Action(() => { })).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60)));
+        }
+
         [Fact]
         public void PreviewPrintsTheChosenPagesOnTheChosenPrinter()
         {
             Host.ResetSettings();
             Reg.SetCurrentPrinter("Removed");
-            var app = StartWith("long.eml");
+            var explorer = StartHost("long.eml");
 
-            var jobs = Host.PrintJobs(() => Preview(app, form => form.Invoke(new Action(() =>
+            var jobs = Host.PrintJobs(() => Preview(explorer, form => form.Invoke(new Action(() =>
             {
                 Assert.Equal(3, (int)Host.Find<NumericUpDown>(form, "pagesValue").Maximum);
                 Assert.Equal(-1, Host.Find<ComboBox>(form, "printerList").SelectedIndex);
@@ -44,14 +70,14 @@ namespace OutlookPrint.Tests
             Assert.Equal("PDF", Reg.GetCurrentPrinter());
             Assert.Equal(2, Host.Pages(jobs.Single()));
 
-            jobs = Host.PrintJobs(() => Preview(app, form => form.Invoke(new Action(() =>
+            jobs = Host.PrintJobs(() => Preview(explorer, form => form.Invoke(new Action(() =>
             {
                 Assert.Equal("PDF", Host.Find<ComboBox>(form, "printerList").SelectedItem);
                 Host.Find<Button>(form, "printAllButton").PerformClick();
             }))));
             Assert.Equal(3, Host.Pages(jobs.Single()));
 
-            jobs = Host.PrintJobs(() => Preview(app, form => form.Invoke(new Action(form.Close))));
+            jobs = Host.PrintJobs(() => Preview(explorer, form => form.Invoke(new Action(form.Close))));
             Assert.Empty(jobs);
         }
 
