@@ -9,8 +9,10 @@ using Xunit;
 
 namespace OutlookPrint.Tests
 {
-    public class PreviewTests
+    public class PreviewTests : IDisposable
     {
+        public void Dispose() => Host.ResetSettings();
+
         private static Microsoft.Office.Interop.Outlook.Application StartWith(string mail)
         {
             var app = Program.Start(new[] { Host.Mail(mail) });

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -8,8 +9,10 @@ using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace OutlookPrint.Tests
 {
-    public class PrintTests
+    public class PrintTests : IDisposable
     {
+        public void Dispose() => Host.ResetSettings();
+
         [Fact]
         public void FirstPageFromTheExplorerSelectionPrintsOnePage()
         {

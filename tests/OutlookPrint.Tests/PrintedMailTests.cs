@@ -10,8 +10,10 @@ using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace OutlookPrint.Tests
 {
-    public class PrintedMailTests
+    public class PrintedMailTests : IDisposable
     {
+        public void Dispose() => Host.ResetSettings();
+
         private const string HeaderMail =
             "From: Alice <alice@example.com>\nDate: Mon, 7 Dec 2026 09:15:00 +0000\nTo: Bob <bob@example.com>\n" +
             "Cc: Carol <carol@example.com>\nSubject: Budget\nImportance: High\nAttachments: budget.xlsx\n" +

@@ -10,8 +10,10 @@ using Xunit;
 
 namespace OutlookPrint.Tests
 {
-    public class StartTests
+    public class StartTests : IDisposable
     {
+        public void Dispose() => Host.ResetSettings();
+
         private static readonly string[] Buttons = { "Preview Print", "1st Page", "All Pages" };
 
         [Fact]
