@@ -47,7 +47,7 @@ namespace OutlookPrint.Tests
             }
         }
 
-        /// <summary>Clicks the ribbon button on a thread of its own, as the host's window does.</summary>
+        /// <summary>Clicks the ribbon button on a thread of its own, with no synchronization context.</summary>
         public static Thread Click(string caption, ADXRibbons ribbon, object context)
         {
             var button = Program.RibbonButtons(ribbon).Single(b => b.Caption == caption);
