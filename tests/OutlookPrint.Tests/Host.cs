@@ -65,10 +65,14 @@ namespace OutlookPrint.Tests
             WaitFor(() => Count("Print task completed successfully") > done, caption);
         }
 
+        /// <summary>
+        /// A shown form of another thread, once Invoke goes to that thread: Mono runs Invoke on the
+        /// calling thread until the form's handle is made, and may run Load meanwhile.
+        /// </summary>
         public static T WaitForForm<T>(Func<T, bool> which = null) where T : Form
         {
             T form = null;
-            WaitFor(() => (form = Application.OpenForms.OfType<T>().FirstOrDefault(f => !f.IsDisposed && f.Visible && (which == null || which(f)))) != null, typeof(T).Name);
+            WaitFor(() => (form = Application.OpenForms.OfType<T>().FirstOrDefault(f => !f.IsDisposed && f.Visible && f.InvokeRequired && (which == null || which(f)))) != null, typeof(T).Name);
             return form;
         }
 
