@@ -7,7 +7,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Outlook = Microsoft.Office.Interop.Outlook;
@@ -121,17 +120,10 @@ namespace AddinExpress.MSO
 
         /// <summary>
         /// The host's click: context is the Explorer or Inspector whose ribbon holds the button.
-        /// Outlook calls ribbon callbacks on its UI thread, which has no Windows Forms
-        /// synchronization context, so the click runs without the host window's one: a callback
-        /// that blocks until its awaits end would otherwise wait for its own blocked thread.
+        /// It runs on the calling thread with its synchronization context, as Outlook calls ribbon
+        /// callbacks on its UI thread.
         /// </summary>
-        public void Click(object context)
-        {
-            var caller = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(null);
-            try { OnClick?.Invoke(this, new RibbonControl(context), false); }
-            finally { SynchronizationContext.SetSynchronizationContext(caller); }
-        }
+        public void Click(object context) => OnClick?.Invoke(this, new RibbonControl(context), false);
 
         private sealed class RibbonControl : IRibbonControl
         {

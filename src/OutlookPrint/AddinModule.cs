@@ -411,14 +411,14 @@ namespace OutlookPrint
 		#region Event Handlers
 
 		/// <summary>
-		/// Blocks the ribbon callback until the preview workflow ends, so errors arrive here
-		/// synchronously.
+		/// async void, as the other buttons: the ribbon callback returns at the first await, so the
+		/// UI thread stays free to run the workflow's continuations and the preview.
 		/// </summary>
-		private void preview_OnClick(object sender, AddinExpress.MSO.IRibbonControl control, bool pressed)
+		private async void preview_OnClick(object sender, AddinExpress.MSO.IRibbonControl control, bool pressed)
 		{
 			try
 			{
-				PrintWithPreview(control).GetAwaiter().GetResult();
+				await PrintWithPreview(control);
 			}
 			catch (Exception ex)
 			{

@@ -679,7 +679,7 @@ namespace OutlookPrint
                         log.Info("Generating PDF from MailItem...");
                         // The PDF is always made for all pages; the page range is applied only
                         // when printing.
-                        tempPdf = await GeneratePdfAsync(mail, int.MaxValue, cts.Token).ConfigureAwait(false);
+                        tempPdf = await GeneratePdfAsync(mail, int.MaxValue, cts.Token);
                         
                         // Update to "Successful" before closing
                         if (progressForm != null)
@@ -762,7 +762,7 @@ namespace OutlookPrint
                         if (frm.Redraw)
                         {
                             // Reload mail and re-generate PDF (do NOT reload the add-in!)
-                            await PrintActiveMailWithWordPdfAsync(app, fromPage, toPage, preview, owner, control).ConfigureAwait(false);
+                            await PrintActiveMailWithWordPdfAsync(app, fromPage, toPage, preview, owner, control);
                             return;
                         }
                     }

@@ -20,6 +20,20 @@ namespace OutlookPrint.Tests
     /// </summary>
     internal static class Host
     {
+        /// <summary>
+        /// Mono hands the work of every Windows Forms synchronization context to the thread that
+        /// made the process's first control. This thread makes it before any test runs and keeps
+        /// taking that work, as Outlook's UI thread does.
+        /// </summary>
+        static Host()
+        {
+            var made = new ManualResetEventSlim();
+            var ui = new Thread(() => { new Control(); made.Set(); Application.Run(); }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            made.Wait();
+        }
+
         public static string Mail(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mails", name);
 
         public static void ResetSettings() => Registry.CurrentUser.DeleteSubKeyTree(@"Software\OutlookPrint", false);

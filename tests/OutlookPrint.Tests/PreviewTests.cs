@@ -44,13 +44,18 @@ namespace OutlookPrint.Tests
 
         /// <summary>
         /// Clicks the explorer window's Preview Print on that window's thread, as a user's click
-        /// does, lets choose act on the preview, and checks that the window then takes the next call.
+        /// does, checks that the window takes calls while the preview, on a UI thread and not the
+        /// pool, is open, lets choose act on the preview, and checks that the window then takes the
+        /// next call.
         /// </summary>
         private static void Preview(Form explorer, Action<PdfPreviewForm> choose)
         {
             var button = explorer.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Preview Print");
             explorer.BeginInvoke(new Action(button.PerformClick));
-            choose(Host.WaitForForm<PdfPreviewForm>());
+            var preview = Host.WaitForForm<PdfPreviewForm>();
+            Assert.True(explorer.BeginInvoke(new Action(() => { })).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60)));
+            Assert.False((bool)preview.Invoke(new Func<bool>(() => Thread.CurrentThread.IsThreadPoolThread)));
+            choose(preview);
             Assert.True(explorer.BeginInvoke(new Action(() => { })).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60)));
         }
 
