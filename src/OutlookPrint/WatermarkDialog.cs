@@ -49,9 +49,8 @@ namespace OutlookPrint
                 // values.
                 OpacityValue.Value = Reg.GetInt("WatermarkOpacity", 70);
                 OrientationValue.Value = Reg.GetInt("WatermarkOrientation", 315);
-                // The stored size must match a list entry exactly ("72", not "72.0"); otherwise
-                // FindStringExact gives -1 and nothing is selected.
-                FontSize.SelectedIndex = FontSize.FindStringExact(Reg.GetInt("WatermarkFontsize", 72).ToString());
+                // A stored size that is a list entry is selected; any other stands as typed text.
+                FontSize.Text = Reg.GetInt("WatermarkFontsize", 72).ToString();
                 YOffset.Value = Reg.GetInt("WatermarkOffsetX", 200);      // 200pts default from top
                 XOffset.Value = Reg.GetInt("WatermarkOffsetY", 400);      // 400pts default from left
                 centerOnPage.Checked = Reg.GetString("WatermarkCenterOnPage", "Y") == "Y";
@@ -75,7 +74,7 @@ namespace OutlookPrint
                 Reg.SetString("WatermarkText", watermarkText.Text);
                 Reg.SetInt("WatermarkOpacity", (int)OpacityValue.Value);
                 Reg.SetInt("WatermarkOrientation", (int)OrientationValue.Value);
-                Reg.SetInt("WatermarkFontsize", int.Parse(FontSize.SelectedItem.ToString()));
+                Reg.SetInt("WatermarkFontsize", int.Parse(FontSize.Text));
                 // Keep these keys crossed exactly as on load, or the offsets swap on every save.
                 Reg.SetInt("WatermarkOffsetX", (int)YOffset.Value);
                 Reg.SetInt("WatermarkOffsetY", (int)XOffset.Value);

@@ -133,7 +133,8 @@ namespace OutlookPrint.Tests
                 Host.Find<TextBox>(dialog, "watermarkText").Text = "COPY";
                 Host.Find<NumericUpDown>(dialog, "OpacityValue").Value = 40;
                 Host.Find<NumericUpDown>(dialog, "OrientationValue").Value = 90;
-                Host.Find<ComboBox>(dialog, "FontSize").SelectedItem = "48";
+                // A size typed into the box, not one of its list.
+                Host.Find<ComboBox>(dialog, "FontSize").Text = "30";
                 Host.Find<NumericUpDown>(dialog, "YOffset").Value = 150;
                 Host.Find<NumericUpDown>(dialog, "XOffset").Value = 250;
                 Host.Find<Button>(dialog, "okButton").PerformClick();
@@ -141,7 +142,7 @@ namespace OutlookPrint.Tests
             Assert.Equal("COPY", Reg.GetString("WatermarkText", ""));
             Assert.Equal(40, Reg.GetInt("WatermarkOpacity", 0));
             Assert.Equal(90, Reg.GetInt("WatermarkOrientation", 0));
-            Assert.Equal(48, Reg.GetInt("WatermarkFontsize", 0));
+            Assert.Equal(30, Reg.GetInt("WatermarkFontsize", 0));
             Assert.Equal(150, Reg.GetInt("WatermarkOffsetX", 0));
             Assert.Equal(250, Reg.GetInt("WatermarkOffsetY", 0));
             Assert.Equal("N", Reg.GetString("WatermarkCenterOnPage", ""));
@@ -150,6 +151,7 @@ namespace OutlookPrint.Tests
             {
                 dialog.Show();
                 Assert.Equal("COPY", Host.Find<TextBox>(dialog, "watermarkText").Text);
+                Assert.Equal("30", Host.Find<ComboBox>(dialog, "FontSize").Text);
                 Host.Find<TextBox>(dialog, "watermarkText").Text = "OTHER";
                 Host.Find<Button>(dialog, "cancelButton").PerformClick();
             }
