@@ -35,7 +35,9 @@ public static class StaThreadWorker
         if (ct.CanBeCanceled)
         {
             // Cancelling only completes the task; the thread keeps running func to its end.
-            ct.Register(() => tcs.TrySetCanceled(ct));
+            var registration = ct.Register(() => tcs.TrySetCanceled(ct));
+            // Let go of the registration once the task ends, so a long-lived token keeps none.
+            tcs.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
         }
         return tcs.Task;
     }
