@@ -91,7 +91,9 @@ namespace OutlookPrint
             int maxTablesToInspect = 3;
             int tableCount = Math.Min(doc.Tables.Count, maxTablesToInspect);
             
-            for (int ti = 1; ti <= tableCount; ti++)
+            // Walks backwards so deleting an emptied table does not shift the tables not yet
+            // visited.
+            for (int ti = tableCount; ti >= 1; ti--)
             {
                 Table? tbl = null;
                 try
