@@ -71,6 +71,7 @@ namespace OutlookPrint
                     expl = app.ActiveExplorer();
                     if (expl != null)
                     {
+                        OutlookMailWordPdfWorkflow.ReleaseCom(selection);
                         selection = expl.Selection;
                         if (selection != null && selection.Count > 0)
                         {
