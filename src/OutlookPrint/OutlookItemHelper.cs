@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace OutlookPrint
