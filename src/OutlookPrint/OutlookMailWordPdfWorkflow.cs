@@ -242,8 +242,8 @@ namespace OutlookPrint
             try
             {
                 // 1.2 cm comes to about 34 points (1.2 / 2.54 × 72).
-                float iMargin = 1.2f; // 1.2cm
-                float pointsMargin = word.CentimetersToPoints(iMargin);
+                float marginCm = 1.2f;
+                float pointsMargin = word.CentimetersToPoints(marginCm);
 
                 // Set margins (1.2cm) on all sections
                 doc.PageSetup.TopMargin = pointsMargin;
@@ -254,10 +254,10 @@ namespace OutlookPrint
                 foreach (Word.Section s in doc.Sections)
                 {
                     Word.PageSetup ps = s.PageSetup;
-                    ps.TopMargin = pointsMargin; ;
-                    ps.BottomMargin = pointsMargin; ;
-                    ps.LeftMargin = pointsMargin; ;
-                    ps.RightMargin = pointsMargin; ;
+                    ps.TopMargin = pointsMargin;
+                    ps.BottomMargin = pointsMargin;
+                    ps.LeftMargin = pointsMargin;
+                    ps.RightMargin = pointsMargin;
                 }
             }
             catch (Exception ex)
@@ -339,9 +339,9 @@ namespace OutlookPrint
                     wordFromCache = false;
                 }
 
-                object openFormat = tempMhtml;
+                object fileName = tempMhtml;
                 // Read-only, so Close(false) never prompts and the temp MHTML is never changed.
-                doc = word.Documents.Open(ref openFormat,
+                doc = word.Documents.Open(ref fileName,
                     ReadOnly: true,
                     Visible: false);
 
@@ -374,9 +374,8 @@ namespace OutlookPrint
                 {
                     FixMhtImageAspectRatios(doc);
                 }
-                catch (Exception qHttpMhtEx)
+                catch
                 {
-                    string dummy = qHttpMhtEx.Message;
                 }
 
                 // Add the page number footer unless the format is "none".
@@ -614,7 +613,7 @@ namespace OutlookPrint
             if (string.IsNullOrEmpty(targetPrinterName))
             {
                 targetPrinterName = new System.Drawing.Printing.PrinterSettings().PrinterName;
-                Reg.SetCurrentPrinter(targetPrinterName); ;
+                Reg.SetCurrentPrinter(targetPrinterName);
 
             }
             log.Info("Target printer set to " + targetPrinterName);
@@ -771,10 +770,8 @@ namespace OutlookPrint
                 if (!cancelPrint)
                 {
                     log.Info("Sending PDF to printer.");
-                    // Parent dialogs to OWNER until PdfPrintDocument opens its progress window
-                    var ownerForThread = owner;
                     // Printing runs on a thread-pool thread so the caller is not blocked.
-                    await Task.Run(() => PdfPageRangePrinter.PrintPdf(tempPdf, targetPrinterName, fromPage, toPage, false, ownerForThread)).ConfigureAwait(false);
+                    await Task.Run(() => PdfPageRangePrinter.PrintPdf(tempPdf, targetPrinterName, fromPage, toPage, false, owner)).ConfigureAwait(false);
                 }
             }
             catch (Exception ex)
